@@ -64,10 +64,9 @@ namespace IxdaVia
         {
             base.OnSourceInitialized(e);
             var wa = SystemParameters.WorkArea;
-            // The ball is placed 40 DIPs in from the bottom-right of the work area. This uses the
-            // work area's width and height only, not its origin.
-            Left = wa.Width - Width - 40;
-            Top = wa.Height - Height - 40;
+            // The ball is placed 40 DIPs in from the bottom-right of the work area.
+            Left = wa.Right - Width - 40;
+            Top = wa.Bottom - Height - 40;
         }
 
         private void Window_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
