@@ -16,10 +16,11 @@ public class ConfigTests
 
     private static void Clear()
     {
-        Write(ConfigPath, "");
-        Write(LegacyPath, "");
-        File.Delete(ConfigPath);
-        File.Delete(LegacyPath);
+        foreach (var path in new[] { ConfigPath, LegacyPath })
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+            File.Delete(path);
+        }
     }
 
     [Fact]

@@ -12,7 +12,7 @@ public class GammaControllerTests
         Assert.Equal(4800, GammaController.GetScenarioKelvin("C", false));
         Assert.Equal(5500, GammaController.GetScenarioKelvin("D", false));
         Assert.Equal(5200, GammaController.GetScenarioKelvin("unknown", false));
-        // Night mode takes 800 K off, held at 2700 or above.
+        // Night mode takes 800 K off.
         Assert.Equal(4000, GammaController.GetScenarioKelvin("C", true));
         Assert.Equal(5000, GammaController.GetScenarioKelvin("A", true));
     }
