@@ -209,6 +209,7 @@ public partial class MainWindow : Window
     public void OnRestComplete()
     {
         _state = AppState.RestDone;
+        OpenDeferredWebsite();
     }
 
     public void StartWorkAfterRest() => EndRest();
@@ -223,6 +224,11 @@ public partial class MainWindow : Window
         _curtains.Clear();
         _accum = 0;
         _state = AppState.Working;
+        OpenDeferredWebsite();
+    }
+
+    private void OpenDeferredWebsite()
+    {
         if (_deferredWebsite == null) return;
         try
         {
