@@ -332,8 +332,8 @@ public partial class RestOverlay : Window
         if (_completed)
         {
             // Completion ends any pending skip confirmation, so the labels below revert to their
-            // normal text.
-            _skipConfirmOpen = false;
+            // normal text and the dimmed avatar comes back to full opacity.
+            if (_skipConfirmOpen) CloseSkipConfirm();
             TitleText.Text = T("restComplete");
             TitleText.Visibility = Visibility.Visible;
             // 计时归零: 文案切换为正式工作，隐藏延长休息
