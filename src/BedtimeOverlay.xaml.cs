@@ -149,8 +149,8 @@ public partial class BedtimeOverlay : Window
                 // and 0 at p=1 with no jump.
                 double jerk = Math.Sin(Math.PI * p) * (1.0 - p);
                 rot = -6.0 * (1.0 - p) + 2.0 * jerk;
-                scaleY = 0.96 + 0.04 * (1.0 - p) + 0.02 * jerk;
-                opacity = 0.64 + 0.08 * (1.0 - p);
+                scaleY = 0.96 + 0.04 * p + 0.02 * jerk;
+                opacity = 0.64 + 0.08 * p;
             }
 
             BedtimeAvatarRotate.Angle = rot;
