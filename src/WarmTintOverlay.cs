@@ -17,7 +17,7 @@ namespace IxdaVia
         public static readonly Color WarmColor = (Color)ColorConverter.ConvertFromString("#FF8C32");
         private readonly System.Drawing.Rectangle _physicalBounds;
         private IntPtr _hwnd;
-        private byte _lastAlpha = 255;
+        private byte _lastAlpha = 0;
 
         public WarmTintOverlay(System.Drawing.Rectangle physicalBounds)
         {
