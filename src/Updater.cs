@@ -83,7 +83,8 @@ namespace IxdaVia
         {
             using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(60) };
             string json = await http.GetStringAsync(BaseUrl + "version.json");
-            JsonElement root = JsonDocument.Parse(json).RootElement;
+            using JsonDocument doc = JsonDocument.Parse(json);
+            JsonElement root = doc.RootElement;
             Version remote = new Version(root.GetProperty("version").GetString()!);
             if (remote <= LocalVersion) return;
 
