@@ -74,31 +74,30 @@ namespace IxdaVia
 
             // Circle radius in source pixels. For a 1000x800 source the base scale is 0.32, so at
             // zoom 1 this is 437.5 px, which fits inside the 500x400 half-sizes only in width.
-            double imageHalfDipSide = CircleRadius / effective;
+            double circleRadiusInSrcPx = CircleRadius / effective;
             double halfWidth = _source.PixelWidth / 2.0;
             double halfHeight = _source.PixelHeight / 2.0;
-            // Pan limits that keep the circle inside the image edges. minX is the positive bound
-            // and maxX the negative one, which is why the clamp below is Max(max, Min(min, pan)).
-            double minX = (halfWidth - imageHalfDipSide) * effective;
-            double maxX = (-halfWidth + imageHalfDipSide) * effective;
-            double minY = (halfHeight - imageHalfDipSide) * effective;
-            double maxY = (-halfHeight + imageHalfDipSide) * effective;
+            // Pan limits that keep the circle inside the image edges.
+            double maxPanX = (halfWidth - circleRadiusInSrcPx) * effective;
+            double minPanX = (-halfWidth + circleRadiusInSrcPx) * effective;
+            double maxPanY = (halfHeight - circleRadiusInSrcPx) * effective;
+            double minPanY = (-halfHeight + circleRadiusInSrcPx) * effective;
 
             // Clamp pan so the circle stays fully inside the image whenever possible.
-            if (imageHalfDipSide <= halfWidth && imageHalfDipSide <= halfHeight)
+            if (circleRadiusInSrcPx <= halfWidth && circleRadiusInSrcPx <= halfHeight)
             {
-                _panX = Math.Max(maxX, Math.Min(minX, _panX));
-                _panY = Math.Max(maxY, Math.Min(minY, _panY));
+                _panX = Math.Max(minPanX, Math.Min(maxPanX, _panX));
+                _panY = Math.Max(minPanY, Math.Min(maxPanY, _panY));
             }
             else
             {
                 // Image smaller than circle — keep image and circle overlapping
-                double minX2 = (halfWidth + imageHalfDipSide) * effective;
-                double maxX2 = (-halfWidth - imageHalfDipSide) * effective;
-                double minY2 = (halfHeight + imageHalfDipSide) * effective;
-                double maxY2 = (-halfHeight - imageHalfDipSide) * effective;
-                _panX = Math.Max(maxX2, Math.Min(minX2, _panX));
-                _panY = Math.Max(maxY2, Math.Min(minY2, _panY));
+                double overlapMaxPanX = (halfWidth + circleRadiusInSrcPx) * effective;
+                double overlapMinPanX = (-halfWidth - circleRadiusInSrcPx) * effective;
+                double overlapMaxPanY = (halfHeight + circleRadiusInSrcPx) * effective;
+                double overlapMinPanY = (-halfHeight - circleRadiusInSrcPx) * effective;
+                _panX = Math.Max(overlapMinPanX, Math.Min(overlapMaxPanX, _panX));
+                _panY = Math.Max(overlapMinPanY, Math.Min(overlapMaxPanY, _panY));
             }
 
             // The render transform scales about the image centre, so a pan of zero keeps the image
