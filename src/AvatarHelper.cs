@@ -100,7 +100,7 @@ namespace IxdaVia
         }
 
         /// <summary>
-        /// Quick check for is the bitmap has any meaningful transparency (alpha &lt; threshold).
+        /// Quick check for whether the bitmap has any meaningful transparency (alpha &lt; threshold).
         /// Samples are downscaled for speed. Used to detect background-removed PNGs.
         /// </summary>
         public static bool HasTransparentPixels(BitmapSource source)
@@ -114,24 +114,24 @@ namespace IxdaVia
                 // 1024x512 gives a scale of 8 and a 128x64 sample.
                 double longEdge = Math.Max(w, h);
                 double scale = Math.Max(1.0, longEdge / 128.0);
-                int maxDim = Math.Max(1, (int)(w / scale));
-                int maxDimY = Math.Max(1, (int)(h / scale));
+                int sampleWidth = Math.Max(1, (int)(w / scale));
+                int sampleHeight = Math.Max(1, (int)(h / scale));
 
-                var scaler = new ScaleTransform((double)maxDim / w, (double)maxDimY / h);
+                var scaler = new ScaleTransform((double)sampleWidth / w, (double)sampleHeight / h);
                 var scaled = new TransformedBitmap(source, scaler);
                 var converted = new FormatConvertedBitmap(scaled, PixelFormats.Pbgra32, null, 0);
 
                 // Pbgra32 is 4 bytes per pixel with alpha last, so the stride is the width times 4
                 // and the alpha offset is 3.
-                int stride = maxDim * 4;
-                var pixels = new byte[maxDimY * stride];
+                int stride = sampleWidth * 4;
+                var pixels = new byte[sampleHeight * stride];
                 converted.CopyPixels(pixels, stride, 0);
 
                 // Sample rows and columns at step sampleEvery, check alpha byte (index 3 within each 4-byte pixel)
-                int sampleEvery = Math.Max(1, maxDim / 32);
-                for (int y = 0; y < maxDimY; y += sampleEvery)
+                int sampleEvery = Math.Max(1, sampleWidth / 32);
+                for (int y = 0; y < sampleHeight; y += sampleEvery)
                 {
-                    for (int x = 0; x < maxDim; x += sampleEvery)
+                    for (int x = 0; x < sampleWidth; x += sampleEvery)
                     {
                         int idx = y * stride + x * 4 + 3;
                         if (pixels[idx] < 240) return true;
@@ -157,15 +157,15 @@ namespace IxdaVia
 
                 // This inverts the editor transform: a pan of +d DIPs moves the image right, so
                 // the circle centre sits d/effective pixels left of the image centre.
-                double circleCenterInDipX = source.PixelWidth / 2.0 - panX / effective;
-                double circleCenterInDipY = source.PixelHeight / 2.0 - panY / effective;
+                double circleCenterInSrcPxX = source.PixelWidth / 2.0 - panX / effective;
+                double circleCenterInSrcPxY = source.PixelHeight / 2.0 - panY / effective;
                 double circleRadiusInSrcPx = circleRadius / effective;
 
                 // The crop is clamped to the image's top-left corner and limited by the right and
                 // bottom edges. It stays square, so near an edge it shrinks and shifts off the
                 // circle's centre instead of padding.
-                int cropX = (int)Math.Max(0, Math.Round(circleCenterInDipX - circleRadiusInSrcPx));
-                int cropY = (int)Math.Max(0, Math.Round(circleCenterInDipY - circleRadiusInSrcPx));
+                int cropX = (int)Math.Max(0, Math.Round(circleCenterInSrcPxX - circleRadiusInSrcPx));
+                int cropY = (int)Math.Max(0, Math.Round(circleCenterInSrcPxY - circleRadiusInSrcPx));
                 int cropSize = (int)Math.Min(Math.Round(circleRadiusInSrcPx * 2), Math.Min(source.PixelWidth - cropX, source.PixelHeight - cropY));
                 // This is zero or negative when the circle lies entirely outside the image.
                 if (cropSize <= 0) return false;
