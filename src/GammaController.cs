@@ -74,7 +74,7 @@ public static class GammaController
 
         for (int i = 0; i < 256; i++)
         {
-            double value = Math.Pow((double)i / 255.0, 1.0);
+            double value = Math.Pow(i / 255.0, 1.0);
             // 257 maps 0..255 onto 0..65535 (255*257=65535); the channel scale then limits each
             // curve, e.g. blue 200 gives a maximum of 51400.
             ramp.Red[i] = (ushort)Math.Min(65535.0, value * rScale * 257.0);
@@ -172,24 +172,20 @@ public static class GammaController
         if (t <= 66)
         {
             r = 255;
-            g = t;
-            g = g > 0 ? 99.4708025861 * Math.Log(g) - 161.1195681661 : 0;
+            g = t > 0 ? 99.4708025861 * Math.Log(t) - 161.1195681661 : 0;
             if (t <= 19)
             {
                 b = 0;
             }
             else
             {
-                b = t - 10;
-                b = 138.5177312231 * Math.Log(b) - 305.0447927307;
+                b = 138.5177312231 * Math.Log(t - 10) - 305.0447927307;
             }
         }
         else
         {
-            r = t - 60;
-            r = 329.698727446 * Math.Pow(r, -0.1332047592);
-            g = t - 60;
-            g = 288.1221695283 * Math.Pow(g, -0.0755148492);
+            r = 329.698727446 * Math.Pow(t - 60, -0.1332047592);
+            g = 288.1221695283 * Math.Pow(t - 60, -0.0755148492);
             b = 255;
         }
 
