@@ -39,9 +39,8 @@ namespace IxdaVia
         {
             _hwnd = new WindowInteropHelper(this).Handle;
             if (_hwnd == IntPtr.Zero) return;
-            IntPtr h = _hwnd;
-            uint ex = NativeMethods.GetWindowLong(h, NativeMethods.GWL_EXSTYLE);
-            NativeMethods.SetWindowLong(h, NativeMethods.GWL_EXSTYLE, ex
+            uint ex = NativeMethods.GetWindowLong(_hwnd, NativeMethods.GWL_EXSTYLE);
+            NativeMethods.SetWindowLong(_hwnd, NativeMethods.GWL_EXSTYLE, ex
                 | NativeMethods.WS_EX_TRANSPARENT
                 | NativeMethods.WS_EX_NOACTIVATE
                 | NativeMethods.WS_EX_TOOLWINDOW);
