@@ -95,7 +95,7 @@ public partial class RestOverlay : Window
                 // Ease-out-back curve: with c = u - 1, s3 is 0 at u = 0 and exactly 1 at u = 1,
                 // but it rises above 1 in between. The scale therefore overshoots past 1.0 before
                 // it settles. The sum of the two coefficients sets the size of the overshoot.
-                double c = u - 1.0; double s3 = 1.0 + 2.0209479999999997 * c * c * c + 1.020948 * c * c;
+                double c = u - 1.0; double s3 = 1.0 + 2.020948 * c * c * c + 1.020948 * c * c;
                 CardScale.ScaleX = CardScale.ScaleY = 0.85 + 0.15 * s3;
                 if (u >= 1.0) { cardDone = true; CardScale.ScaleX = CardScale.ScaleY = 1.0; }
             }
@@ -460,9 +460,8 @@ public partial class RestOverlay : Window
             // reach u = 1.
             if (t > 0.35) { AvatarForeground.Opacity = 1; timer.Stop(); return; }
             double u = t / 0.35;
-            double t2 = Math.PI * u;
             // Scale goes 1 → 1.05 → 1 over 0.35 s as a half sine wave, so it ends at exactly 1.
-            double sn = 1.0 + 0.05 * Math.Sin(t2);
+            double sn = 1.0 + 0.05 * Math.Sin(Math.PI * u);
             AvatarForeground.Opacity = 0.55 + 0.45 * u;
             var st = Avatar3DHelper.GetOrCreateScale(AvatarForeground.RenderTransform as TransformGroup);
             st.ScaleX = sn; st.ScaleY = sn;
