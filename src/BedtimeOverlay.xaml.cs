@@ -10,12 +10,12 @@ using System.Windows.Threading;
 
 namespace IxdaVia;
 
+/// <summary>
+/// Avatar overlay shown over a blurred primary-screen capture; both looping animations run on
+/// 33 ms dispatcher timers (about 30 fps) and are stopped in OnClosing.
+/// </summary>
 public partial class BedtimeOverlay : Window
 {
-    /// <summary>
-    /// Avatar overlay shown over a blurred primary-screen capture; both looping animations run on
-    /// 33 ms dispatcher timers (about 30 fps) and are stopped in OnClosing.
-    /// </summary>
     private readonly MainWindow _main;
     private readonly Stopwatch _zzzWatch = new();
     private DispatcherTimer _zzzTimer;
