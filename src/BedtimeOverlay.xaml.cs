@@ -50,7 +50,7 @@ public partial class BedtimeOverlay : Window
         if (avatar != null)
         {
             AvatarImage.Source = avatar;
-            AvatarHelper.ApplyCircleClip(AvatarImage, 78);
+            AvatarHelper.ApplyCircleClip(AvatarImage, 156);
         }
     }
 

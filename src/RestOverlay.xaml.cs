@@ -54,7 +54,7 @@ public partial class RestOverlay : Window
         if (bmp != null)
         {
             AvatarImage.Source = bmp;
-            AvatarHelper.ApplyCircleClip(AvatarImage, 78);
+            AvatarHelper.ApplyCircleClip(AvatarImage, 156);
         }
     }
 
